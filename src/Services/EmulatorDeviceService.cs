@@ -117,7 +117,7 @@ public class EmulatorDeviceService : IDeviceService, IDeviceDiscovery
         ConnectionStatus = new ConnectionStatus
         {
             IsConnected = true,
-            Type = portOrAddress.Contains("EM") ? ConnectionType.Ble : ConnectionType.Serial,
+            Type = portOrAddress.Contains("EM") ? ConnectionType.Bluetooth : ConnectionType.Serial,
             PortOrAddress = portOrAddress,
             ConnectedSince = DateTime.Now,
             StatusMessage = $"Connected to Emulator ({portOrAddress})"

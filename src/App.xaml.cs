@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GSPROController
+{
+    public partial class App : Application
+    {
+    }
+}

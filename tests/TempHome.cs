@@ -1,0 +1,32 @@
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GSPROController.Tests;
+
+/// <summary>
+/// Points ApplicationData and LocalApplicationData (XDG_CONFIG_HOME and XDG_DATA_HOME here) at a
+/// new temporary folder, so no test writes into the real home. The tests run one at a time
+/// because these are process-wide.
+/// </summary>
+public sealed class TempHome : IDisposable
+{
+    private static readonly string[] Variables = { "XDG_CONFIG_HOME", "XDG_DATA_HOME" };
+    private readonly string?[] _previous = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("gspro-tests-").FullName;
+
+    public TempHome()
+    {
+        // GetFolderPath gives an empty string for a folder that does not exist.
+        foreach (var name in Variables)
+            Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path(name)).FullName);
+    }
+
+    public string Path(params string[] parts) => System.IO.Path.Combine(new[] { Root }.Concat(parts).ToArray());
+
+    public void Dispose()
+    {
+        for (int i = 0; i < Variables.Length; i++)
+            Environment.SetEnvironmentVariable(Variables[i], _previous[i]);
+        try { Directory.Delete(Root, recursive: true); } catch { }
+    }
+}
