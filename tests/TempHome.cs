@@ -30,3 +30,16 @@ public sealed class TempHome : IDisposable
         try { Directory.Delete(Root, recursive: true); } catch { }
     }
 }
+
+/// <summary>
+/// Records progress as it is reported, on the reporting thread, unlike Progress&lt;T&gt;.
+/// </summary>
+public sealed class ProgressRecorder : IProgress<int>
+{
+    public List<int> Values { get; } = new();
+
+    public void Report(int value)
+    {
+        lock (Values) Values.Add(value);
+    }
+}
