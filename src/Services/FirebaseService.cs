@@ -43,13 +43,14 @@ namespace GSPROController.Services
         }
 
         /// <summary>
-        /// Sets downloads to currentDownloads + 1. Throws on failure.
+        /// Sets downloads to currentDownloads + 1. Throws on failure, also for an unknown id: the
+        /// exists precondition keeps Firestore from creating a document.
         /// </summary>
         public async Task IncrementDownloadCountAsync(string id, int currentDownloads)
         {
             var update = new FirestoreDocument { Fields = { ["downloads"] = Integer(currentDownloads + 1) } };
             await SendAsync<FirestoreDocument>(HttpMethod.Patch,
-                $"profiles/{Uri.EscapeDataString(id)}?updateMask.fieldPaths=downloads", update);
+                $"profiles/{Uri.EscapeDataString(id)}?updateMask.fieldPaths=downloads&currentDocument.exists=true", update);
         }
 
         public async Task<(bool success, string? documentId, string? error)> PublishProfileAsync(PublishedProfile profile)
