@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using Microsoft.Win32;
 using GSPROController.Services;
 using GSPROController.ViewModels;
 using GSPROController.Views;
@@ -52,6 +53,21 @@ namespace GSPROController
         {
             if (_viewModel.SelectedProfile == null) return;
             new PublishDialog(_viewModel.SelectedProfile) { Owner = this }.ShowDialog();
+        }
+
+        private async void Import_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenFileDialog { Filter = "Profile (*.json)|*.json" };
+            if (dialog.ShowDialog(this) == true)
+                await _viewModel.ImportProfileAsync(dialog.FileName);
+        }
+
+        private async void Export_Click(object sender, RoutedEventArgs e)
+        {
+            if (_viewModel.SelectedProfile == null) return;
+            var dialog = new SaveFileDialog { Filter = "Profile (*.json)|*.json", FileName = _viewModel.SelectedProfile.Name + ".json" };
+            if (dialog.ShowDialog(this) == true)
+                await _viewModel.ExportProfileAsync(dialog.FileName);
         }
     }
 }

@@ -175,16 +175,18 @@ public class SerialDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
     }
 
     private TaskCompletionSource<string>? _responseWaiter;
+    private readonly SemaphoreSlim _commandGate = new(1, 1);
 
     /// <summary>
     /// Returns the first non-empty line received after the write, or null if the port is closed,
     /// the write fails or no line comes within timeoutMs. Only one command can be pending at a
-    /// time, so callers must not overlap calls.
+    /// time, so a call waits for the one before it, such as the status fetch after connecting.
     /// </summary>
     public async Task<string?> SendCommandAsync(string command, int timeoutMs = 2000)
     {
         if (_serialPort == null || !_serialPort.IsOpen) return null;
 
+        await _commandGate.WaitAsync();
         var waiter = new TaskCompletionSource<string>();
         // The waiter is stored before writing so that a reply arriving straight away still has
         // something to complete.
@@ -215,6 +217,7 @@ public class SerialDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
         finally
         {
             _responseWaiter = null;
+            _commandGate.Release();
         }
     }
 

@@ -1,6 +1,8 @@
 namespace GSPROController.Views
 {
+    using System.Windows;
     using System.Windows.Controls;
+    using GSPROController.ViewModels;
 
     /// <summary>
     /// View that provides the user settings screen
@@ -11,6 +13,17 @@ namespace GSPROController.Views
         {
             // Builds the visual tree declared in the XAML; must run first.
             this.InitializeComponent();
+        }
+
+        private async void FactoryReset_Click(object sender, RoutedEventArgs e)
+        {
+            var confirm = MessageBox.Show(
+                "Reset the controller to its factory profiles and settings?",
+                "Factory Reset",
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Warning);
+            if (confirm == MessageBoxResult.Yes && this.DataContext is MainViewModel viewModel)
+                await viewModel.FactoryResetAsync();
         }
     }
 }
