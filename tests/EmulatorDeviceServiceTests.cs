@@ -21,7 +21,7 @@ public class EmulatorDeviceServiceTests
         Assert.Equal("EMULATOR", raised!.PortOrAddress);
         var profiles = await _device.GetProfilesAsync();
         Assert.Equal(new[] { "GSPRO", "TGC 2019", "Uneekor", "FSX Play" }, profiles!.Select(p => p.Name));
-        Assert.All(profiles, p => Assert.Equal(Enumerable.Range(0, 14), p.Buttons.Select(b => b.Index)));
+        Assert.All(profiles!, p => Assert.Equal(Enumerable.Range(0, 14), p.Buttons.Select(b => b.Index)));
     }
 
     [Fact]

@@ -42,7 +42,7 @@ public sealed class FocusHelperStandIn : IDisposable
     public void Dispose() => _stop.Cancel();
 
     private NamedPipeServerStream NewPipe() =>
-        new(_pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        new(_pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private async Task ServeAsync(NamedPipeServerStream pipe)
     {
@@ -51,18 +51,27 @@ public sealed class FocusHelperStandIn : IDisposable
             try
             {
                 await pipe.WaitForConnectionAsync(_stop.Token);
-                using var reader = new StreamReader(pipe);
-                string? line;
-                while ((line = await reader.ReadLineAsync()) != null)
-                    Handle(line.Trim());
             }
             catch (Exception) when (_stop.IsCancellationRequested)
             {
                 pipe.Dispose();
                 return;
             }
-            pipe.Dispose();
-            pipe = NewPipe();
+
+            // The next instance listens before this one closes, so a client arriving meanwhile
+            // is not dropped.
+            var next = NewPipe();
+            try
+            {
+                using var reader = new StreamReader(pipe);
+                string? line;
+                while ((line = await reader.ReadLineAsync()) != null)
+                    Handle(line.Trim());
+            }
+            catch (IOException)
+            {
+            }
+            pipe = next;
         }
     }
 
