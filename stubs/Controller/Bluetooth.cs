@@ -220,7 +220,7 @@ namespace Windows.Devices.Bluetooth.Advertisement
 
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
-    public enum GattCommunicationStatus { Success, Unreachable, ProtocolError, AccessDenied }
+    public enum GattCommunicationStatus { Success, Unreachable, ProtocolError }
 
     [Flags]
     public enum GattCharacteristicProperties

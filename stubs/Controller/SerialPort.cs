@@ -30,7 +30,6 @@ public class SerialPort : IDisposable
     public SerialPort(string portName, int baudRate)
     {
         PortName = portName;
-        BaudRate = baudRate;
     }
 
     public SerialPort(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits)
@@ -39,7 +38,6 @@ public class SerialPort : IDisposable
     }
 
     public string PortName { get; }
-    public int BaudRate { get; }
     public Handshake Handshake { get; set; }
     public int ReadTimeout { get; set; } = -1;
     public int WriteTimeout { get; set; } = -1;
