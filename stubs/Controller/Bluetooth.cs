@@ -27,14 +27,12 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Length { get; }
     }
 
     internal sealed class ByteBuffer : IBuffer
     {
         public ByteBuffer(byte[] bytes) => Bytes = bytes;
         public byte[] Bytes { get; }
-        public uint Length => (uint)Bytes.Length;
     }
 
     public sealed class DataWriter
@@ -95,26 +93,29 @@ namespace Windows.Devices.Bluetooth
 {
     public enum BluetoothConnectionStatus { Disconnected, Connected }
 
-    public enum BluetoothCacheMode { Cached, Uncached }
+    public enum BluetoothCacheMode { Uncached }
 
     public sealed class BluetoothLEDevice : IDisposable
     {
         private static readonly List<(ControllerStandIn controller, bool paired)> Attached = new();
         private readonly GattDeviceService _configService;
+        private readonly int _linkDrops;
         private bool _disposed;
 
         private BluetoothLEDevice(ControllerStandIn controller)
         {
             Controller = controller;
             _configService = new GattDeviceService(controller);
+            _linkDrops = controller.BluetoothLinkDrops;
         }
 
         internal ControllerStandIn Controller { get; }
         public string Name => Controller.Name;
         public ulong BluetoothAddress => Controller.BluetoothAddress;
 
+        /// <summary>A BLE_DISCONNECT since this device was opened has dropped its link.</summary>
         public BluetoothConnectionStatus ConnectionStatus =>
-            !_disposed && AttachedControllers().Any(a => a.controller == Controller)
+            !_disposed && _linkDrops == Controller.BluetoothLinkDrops && AttachedControllers().Any(a => a.controller == Controller)
                 ? BluetoothConnectionStatus.Connected
                 : BluetoothConnectionStatus.Disconnected;
 
@@ -167,7 +168,7 @@ namespace Windows.Devices.Bluetooth
 
 namespace Windows.Devices.Bluetooth.Advertisement
 {
-    public enum BluetoothLEScanningMode { Passive, Active }
+    public enum BluetoothLEScanningMode { Active }
 
     public sealed class BluetoothLEAdvertisement
     {
@@ -227,12 +228,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         None = 0,
         Read = 2,
-        WriteWithoutResponse = 4,
         Write = 8,
         Notify = 16
     }
 
-    public enum GattClientCharacteristicConfigurationDescriptorValue { None, Notify, Indicate }
+    public enum GattClientCharacteristicConfigurationDescriptorValue { None, Notify }
 
     public sealed class GattDeviceServicesResult
     {

@@ -35,6 +35,15 @@ public sealed class ControllerStandIn
     /// <summary>A controller that reads commands but never answers.</summary>
     public bool Silent { get; set; }
 
+    /// <summary>
+    /// Set by BOOTLOADER or the 1200-baud touch: the controller has rebooted into its UF2 drive,
+    /// so it has left its serial port and answers nothing more.
+    /// </summary>
+    public bool InBootloader { get; private set; }
+
+    /// <summary>Counts BLE_DISCONNECT commands; each drops the Bluetooth links open at the time.</summary>
+    public int BluetoothLinkDrops { get; private set; }
+
     /// <summary>Every command line received, in order.</summary>
     public List<string> Received { get; } = new();
 
@@ -57,7 +66,7 @@ public sealed class ControllerStandIn
                 var line = text[..end].TrimEnd('\r');
                 text = text[(end + 1)..];
                 Received.Add(line);
-                if (!Silent)
+                if (!Silent && !InBootloader)
                     replies.Add(Handle(line) + "\n");
             }
             _input.Clear().Append(text);
@@ -94,8 +103,8 @@ public sealed class ControllerStandIn
                 "SEND_KEY" => int.TryParse(parts[1], out _) && int.TryParse(parts[2], out _) ? "OK:KEY_SENT" : "ERROR:INVALID_KEY",
                 "SET_SETTING" => SetSetting(parts[1], parts[2]),
                 "FACTORY_RESET" => Reset(),
-                "BLE_DISCONNECT" => "OK:BLE_DISCONNECTED",
-                "BOOTLOADER" => "OK:BOOTLOADER",
+                "BLE_DISCONNECT" => DropBluetoothLinks(),
+                "BOOTLOADER" => Bootloader(),
                 "FW_START" => StartFirmware(line.Split(':')),
                 "FW_CHUNK" => FirmwareChunk(parts[1], parts[2]),
                 "FW_COMPLETE" => CompleteFirmware(),
@@ -116,6 +125,20 @@ public sealed class ControllerStandIn
         {
             return "ERROR:INVALID_ARGUMENTS";
         }
+    }
+
+    public void EnterBootloader() => InBootloader = true;
+
+    private string Bootloader()
+    {
+        EnterBootloader();
+        return "OK:BOOTLOADER";
+    }
+
+    private string DropBluetoothLinks()
+    {
+        BluetoothLinkDrops++;
+        return "OK:BLE_DISCONNECTED";
     }
 
     private static bool InRange(string text, int count, out int index) =>

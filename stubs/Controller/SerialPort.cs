@@ -6,11 +6,11 @@ using GSPROController.Stubs;
 
 namespace System.IO.Ports;
 
-public enum Parity { None, Odd, Even, Mark, Space }
+public enum Parity { None }
 
-public enum StopBits { None, One, Two, OnePointFive }
+public enum StopBits { One }
 
-public enum Handshake { None, XOnXOff, RequestToSend, RequestToSendXOnXOff }
+public enum Handshake { None }
 
 public class SerialDataReceivedEventArgs : EventArgs
 {
@@ -24,12 +24,14 @@ public class SerialPort : IDisposable
     private static readonly Dictionary<string, ControllerStandIn> Attached = new();
 
     private readonly StringBuilder _input = new();
+    private readonly int _baudRate;
     private ControllerStandIn? _controller;
     private Task _delivery = Task.CompletedTask;
 
     public SerialPort(string portName, int baudRate)
     {
         PortName = portName;
+        _baudRate = baudRate;
     }
 
     public SerialPort(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits)
@@ -60,7 +62,7 @@ public class SerialPort : IDisposable
 
     public static string[] GetPortNames()
     {
-        lock (Attached) return Attached.Keys.ToArray();
+        lock (Attached) return Attached.Where(a => !a.Value.InBootloader).Select(a => a.Key).ToArray();
     }
 
     public void Open()
@@ -69,12 +71,19 @@ public class SerialPort : IDisposable
             throw new InvalidOperationException("The port is already open.");
         lock (Attached)
         {
-            if (!Attached.TryGetValue(PortName, out _controller))
+            if (!Attached.TryGetValue(PortName, out var controller) || controller.InBootloader)
                 throw new IOException($"The port '{PortName}' does not exist.");
+            _controller = controller;
         }
     }
 
-    public void Close() => _controller = null;
+    /// <summary>Closing a port opened at 1200 baud is the touch that sends the controller to its bootloader.</summary>
+    public void Close()
+    {
+        if (_baudRate == 1200)
+            _controller?.EnterBootloader();
+        _controller = null;
+    }
 
     public void Dispose() => Close();
 
