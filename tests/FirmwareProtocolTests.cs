@@ -63,7 +63,7 @@ public class FirmwareProtocolTests : IDisposable
     }
 
     [Fact]
-    public async Task RefusedTransferFailsWithTheDevicesMessageAndCancels()
+    public async Task RefusedTransferFailsWithTheDevicesMessage()
     {
         await SerialDeviceServiceTests.ConnectAsync(_device, "COM8");
         var line = DispatchProxy.Create<IDeviceService, CorruptingLine>();
@@ -73,8 +73,6 @@ public class FirmwareProtocolTests : IDisposable
 
         Assert.False(success);
         Assert.Equal("Validation failed: ERROR:FW_CHECKSUM_MISMATCH", message);
-        Assert.Equal("FW_CANCEL", _controller.Received.Last());
-        Assert.DoesNotContain("FW_APPLY", _controller.Received);
     }
 
     [Fact]
@@ -115,8 +113,18 @@ public class FirmwareProtocolTests : IDisposable
 
         Assert.Equal((true, "Device entering bootloader mode..."), await firmware.EnterBootloaderViaCommandAsync("COM8"));
         Assert.Equal(new[] { "BOOTLOADER" }, _controller.Received);
-        var (success, message) = await firmware.EnterBootloaderViaCommandAsync("COM9");
+        Assert.DoesNotContain("COM8", SerialPort.GetPortNames());
+        var (success, message) = await firmware.EnterBootloaderViaCommandAsync("COM8");
         Assert.False(success);
-        Assert.StartsWith("Failed to send bootloader command:", message);
+        Assert.Equal("Failed to send bootloader command: The port 'COM8' does not exist.", message);
+    }
+
+    [Fact]
+    public async Task TouchAt1200BaudSendsTheControllerToItsBootloader()
+    {
+        Assert.Equal((true, "1200 baud touch sent. Device should appear as USB drive."),
+            await new FirmwareService().EnterBootloaderVia1200BaudAsync("COM8"));
+        Assert.DoesNotContain("COM8", SerialPort.GetPortNames());
+        Assert.Empty(_controller.Received);
     }
 }

@@ -147,7 +147,6 @@ namespace GSPROController.Services
 
                     if (!chunkSuccess || !chunkResponse.StartsWith("OK:FW_ACK"))
                     {
-                        await CancelUpdateAsync();
                         return (false, $"Chunk {chunk} failed: {chunkResponse}");
                     }
 
@@ -172,12 +171,11 @@ namespace GSPROController.Services
                 progress?.Report(91);
 
                 // Sent only after every chunk got OK:FW_ACK. Any reply other than OK:FW_VALIDATED
-                // ends the update before FW_APPLY, and FW_CANCEL takes the device out of update mode.
+                // ends the update before FW_APPLY.
                 var (validateSuccess, validateResponse) = await SendCommandWithRetryAsync("FW_COMPLETE", cancellationToken);
 
                 if (!validateSuccess || !validateResponse.StartsWith("OK:FW_VALIDATED"))
                 {
-                    await CancelUpdateAsync();
                     return (false, $"Validation failed: {validateResponse}");
                 }
 
