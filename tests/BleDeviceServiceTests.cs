@@ -26,7 +26,7 @@ public class BleDeviceServiceTests : IDisposable
     [Fact]
     public async Task ScanListsAPairedAndAnAdvertisingControllerOnceEach()
     {
-        var found = await _service.ScanBleDevicesAsync(timeoutSeconds: 1);
+        var found = (await _service.ScanBleDevicesAsync(timeoutSeconds: 1))!;
 
         Assert.Equal(new[] { "GSPRO Controller (Paired)", "Golfsim Remote" }, found.Select(d => d.Name));
         Assert.StartsWith("BluetoothLE#", found[0].Address);
@@ -36,7 +36,7 @@ public class BleDeviceServiceTests : IDisposable
     [Fact]
     public async Task ConnectsByDeviceIdAndByHexAddress()
     {
-        var found = await _service.ScanBleDevicesAsync(timeoutSeconds: 1);
+        var found = (await _service.ScanBleDevicesAsync(timeoutSeconds: 1))!;
 
         Assert.True(await _service.ConnectAsync(found[0].Address));
         Assert.True(_service.IsConnected);
@@ -66,6 +66,6 @@ public class BleDeviceServiceTests : IDisposable
         Assert.Equal("Back Nine", stored!.Name);
         Assert.Equal(profile.Buttons.Select(b => (b.Index, b.Keycode, b.Modifier, b.Label, b.HoldMs)),
             stored.Buttons.Select(b => (b.Index, b.Keycode, b.Modifier, b.Label, b.HoldMs)));
-        Assert.Equal(new[] { "Default", "Back Nine" }, (await _service.GetProfilesAsync()).Select(p => p.Name));
+        Assert.Equal(new[] { "Default", "Back Nine" }, (await _service.GetProfilesAsync())!.Select(p => p.Name));
     }
 }

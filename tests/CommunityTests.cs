@@ -56,13 +56,13 @@ public class CommunityTests : IDisposable
         var viewModel = new MainViewModel();
         var local = published.ToProfile();
 
-        await viewModel.AddDownloadedProfile(local);
+        viewModel.AddDownloadedProfile(local);
         await _firebase.IncrementDownloadCountAsync(published.Id, 4);
 
         Assert.Same(local, viewModel.SelectedProfile);
         Assert.Equal(("Uneekor", false, "Refine / View / Ignite"), (local.Name, local.IsFactory, local.Simulator));
         Assert.Equal("Skip", local.Buttons[0].Label);
-        Assert.Equal("Uneekor", Assert.Single(await _profiles.GetSavedProfilesAsync()).Name);
+        Assert.Equal("Uneekor", (await _firestore.Home.SavedProfileAsync()).Name);
         Assert.Equal(5, Assert.Single(await _firebase.GetPublishedProfilesAsync()).Downloads);
         var missing = await Assert.ThrowsAsync<HttpRequestException>(() => _firebase.IncrementDownloadCountAsync("no-such-id", 0));
         Assert.Contains("no-such-id", missing.Message);

@@ -1,5 +1,3 @@
-using GSPROController.Models;
-using GSPROController.Services;
 using GSPROController.ViewModels;
 
 namespace GSPROController.Tests;
@@ -9,21 +7,6 @@ public class MainViewModelTests : IDisposable
     private readonly TempHome _home = new();
 
     public void Dispose() => _home.Dispose();
-
-    [Fact]
-    public async Task AddDownloadedProfileAddsSelectsAndSavesIt()
-    {
-        var viewModel = new MainViewModel();
-        Assert.Equal(5, viewModel.Profiles.Count);
-        var downloaded = new Profile { Name = "Range Day (Downloaded)", Simulator = "GSPRO" };
-
-        await viewModel.AddDownloadedProfile(downloaded);
-
-        Assert.Same(downloaded, viewModel.Profiles.Last());
-        Assert.Same(downloaded, viewModel.SelectedProfile);
-        var saved = Assert.Single(await new ProfileService().GetSavedProfilesAsync());
-        Assert.Equal("Range Day (Downloaded)", saved.Name);
-    }
 
     [Fact]
     public void NavigationCommandsSwitchTheScreenAndHomeReturns()
@@ -39,9 +22,13 @@ public class MainViewModelTests : IDisposable
         Assert.Equal(AppScreen.Home, viewModel.CurrentScreen);
     }
 
-    private static async Task<MainViewModel> ConnectedToEmulatorAsync()
+    private static async Task<MainViewModel> ConnectedToEmulatorAsync(List<string>? messages = null)
     {
         var viewModel = new MainViewModel { SelectedPort = "EMULATOR" };
+        viewModel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.StatusMessage)) messages?.Add(viewModel.StatusMessage);
+        };
         await viewModel.ConnectCommand.ExecuteAsync(null);
         // The emulator pushes its own status 200 ms after connecting; let it land first.
         await Task.Delay(400);
@@ -51,12 +38,14 @@ public class MainViewModelTests : IDisposable
     [Fact]
     public async Task ConnectToTheEmulatorListsItsProfilesAndStatus()
     {
-        var viewModel = await ConnectedToEmulatorAsync();
+        var messages = new List<string>();
+        var viewModel = await ConnectedToEmulatorAsync(messages);
 
         Assert.True(viewModel.Device!.IsConnected);
+        Assert.Equal("Connected to Emulator (EMULATOR)", messages[0]);
         Assert.Equal(new[] { "GSPRO", "TGC 2019", "Uneekor", "FSX Play" }, viewModel.DeviceProfiles.Select(p => p.Name));
-        Assert.Contains("Firmware 2.0.0-EMULATOR", viewModel.StatusMessage);
-        Assert.Contains("Active profile: GSPRO", viewModel.StatusMessage);
+        Assert.All(viewModel.DeviceProfiles, p => Assert.Equal(Enumerable.Range(0, 14), p.Buttons.Select(b => b.Index)));
+        Assert.Equal("Connected to Emulator (EMULATOR) | Firmware 2.0.0-EMULATOR | Active profile: GSPRO", viewModel.StatusMessage);
 
         await viewModel.DisconnectCommand.ExecuteAsync(null);
         Assert.Null(viewModel.Device);
@@ -102,26 +91,32 @@ public class MainViewModelTests : IDisposable
     public async Task ImportOfAnExportedFileAddsTheProfile()
     {
         var viewModel = new MainViewModel();
-        viewModel.SelectedProfile = viewModel.Profiles[1];
-        var file = _home.Path("bushnell.json");
+        var template = viewModel.SelectedProfile = viewModel.Profiles[3];
+        var file = _home.Path("protee.json");
 
         await viewModel.ExportProfileAsync(file);
         await viewModel.ImportProfileAsync(file);
 
         Assert.Equal(6, viewModel.Profiles.Count);
-        Assert.Equal("Bushnell", viewModel.SelectedProfile!.Name);
-        Assert.NotSame(viewModel.Profiles[1], viewModel.SelectedProfile);
-        Assert.Single(await new ProfileService().GetSavedProfilesAsync());
+        var imported = viewModel.SelectedProfile!;
+        Assert.NotSame(template, imported);
+        Assert.Equal((template.Name, template.Brand, template.Simulator, template.IsFactory),
+            (imported.Name, imported.Brand, imported.Simulator, imported.IsFactory));
+        Assert.Equal(template.Buttons.Select(b => (b.Index, b.Keycode, b.Modifier, b.Label, b.HoldMs)),
+            imported.Buttons.Select(b => (b.Index, b.Keycode, b.Modifier, b.Label, b.HoldMs)));
+        Assert.Equal("ProTee", (await _home.SavedProfileAsync()).Name);
     }
 
     [Fact]
     public async Task FailedConnectLeavesItsMessage()
     {
-        var viewModel = new MainViewModel { SelectedPort = "COM99" };
+        var viewModel = await ConnectedToEmulatorAsync();
+        viewModel.SelectedPort = "COM99";
 
         await viewModel.ConnectCommand.ExecuteAsync(null);
 
         Assert.Null(viewModel.Device);
+        Assert.Empty(viewModel.DeviceProfiles);
         Assert.Equal("Could not connect to COM99. Connection failed: The port 'COM99' does not exist.", viewModel.StatusMessage);
     }
 }

@@ -19,25 +19,27 @@ public class SerialDeviceServiceTests : IDisposable
     }
 
     /// <summary>
-    /// Connects and waits for the status that ConnectAsync fetches in the background, so that no
-    /// two commands overlap.
+    /// Connects without waiting for the status that ConnectAsync fetches in the background, so
+    /// the caller's first command overlaps that fetch and the service must keep them apart.
     /// </summary>
-    internal static async Task<DeviceStatus> ConnectAsync(SerialDeviceService service, string port)
-    {
-        var status = new TaskCompletionSource<DeviceStatus>();
-        service.StatusUpdated += (_, s) => status.TrySetResult(s);
+    internal static async Task ConnectAsync(SerialDeviceService service, string port) =>
         Assert.True(await service.ConnectAsync(port));
-        return await status.Task.WaitAsync(TimeSpan.FromSeconds(5));
-    }
 
     [Fact]
-    public async Task ConnectOnAnAttachedPortRaisesConnected()
+    public async Task ConnectOnAnAttachedPortRaisesConnectedAndOverlappingCommandsGetTheirOwnReplies()
     {
         var changes = new List<ConnectionStatus>();
         _service.ConnectionChanged += (_, status) => changes.Add(status);
+        var pushed = new TaskCompletionSource<DeviceStatus>();
+        _service.StatusUpdated += (_, s) => pushed.TrySetResult(s);
 
         Assert.Contains("COM7", _service.GetAvailablePorts());
-        var status = await ConnectAsync(_service, "COM7");
+        await ConnectAsync(_service, "COM7");
+        var deviceId = _service.SendCommandAsync("GET_DEVICE_ID");
+        var pong = _service.SendCommandAsync("PING");
+        var status = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(("DATA:{\"deviceId\":\"GSPC-7\"}", "OK:PONG"), (await deviceId, await pong));
 
         Assert.True(_service.IsConnected);
         var connected = Assert.Single(changes);
@@ -54,7 +56,7 @@ public class SerialDeviceServiceTests : IDisposable
 
         Assert.True(await _service.SaveProfileAsync(1, profile));
         Assert.False(await _service.SaveProfileAsync(3, profile));
-        var profiles = await _service.GetProfilesAsync();
+        var profiles = (await _service.GetProfilesAsync())!;
         Assert.Equal(new[] { "Default", "Range" }, profiles.Select(p => p.Name));
         Assert.Equal(new[] { 1, 2, 3 }, profiles[1].Color);
         var button = profiles[1].Buttons[3];
@@ -81,12 +83,8 @@ public class SerialDeviceServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task UnknownPortOrSilentControllerLeavesItDisconnected()
+    public async Task SilentControllerLeavesItDisconnected()
     {
-        Assert.False(await _service.ConnectAsync("COM99"));
-        Assert.False(_service.IsConnected);
-        Assert.Equal("Connection failed: The port 'COM99' does not exist.", _service.ConnectionStatus.StatusMessage);
-
         _controller.Silent = true;
         Assert.False(await _service.ConnectAsync("COM7"));
         Assert.False(_service.IsConnected);

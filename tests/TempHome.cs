@@ -1,3 +1,6 @@
+using GSPROController.Models;
+using GSPROController.Services;
+
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GSPROController.Tests;
@@ -22,6 +25,21 @@ public sealed class TempHome : IDisposable
     }
 
     public string Path(params string[] parts) => System.IO.Path.Combine(new[] { Root }.Concat(parts).ToArray());
+
+    /// <summary>
+    /// The one profile saved on this PC, once a save that its caller started without waiting
+    /// has written it.
+    /// </summary>
+    public async Task<Profile> SavedProfileAsync()
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            var saved = await new ProfileService().GetSavedProfilesAsync();
+            if (saved.Count > 0) return Assert.Single(saved);
+            await Task.Delay(50);
+        }
+        throw new TimeoutException("No profile was saved.");
+    }
 
     public void Dispose()
     {

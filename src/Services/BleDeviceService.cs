@@ -47,7 +47,7 @@ public class BleDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
 
     public string[] GetAvailablePorts() => Array.Empty<string>();
 
-    public async Task<List<BleDeviceInfo>> ScanBleDevicesAsync(int timeoutSeconds = 5)
+    public async Task<List<BleDeviceInfo>?> ScanBleDevicesAsync(int timeoutSeconds = 5)
     {
         var devices = new List<BleDeviceInfo>();
         var seen = new HashSet<string>();
@@ -406,7 +406,7 @@ public class BleDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
         return null;
     }
 
-    public async Task<List<Profile>> GetProfilesAsync()
+    public async Task<List<Profile>?> GetProfilesAsync()
     {
         var profiles = new List<Profile>();
         var response = await SendCommandAsync("GET_PROFILES");

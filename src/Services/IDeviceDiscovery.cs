@@ -6,5 +6,5 @@ namespace GSPROController.Services;
 public interface IDeviceDiscovery
 {
     string[] GetAvailablePorts();
-    Task<List<BleDeviceInfo>> ScanBleDevicesAsync(int timeoutSeconds = 5);
+    Task<List<BleDeviceInfo>?> ScanBleDevicesAsync(int timeoutSeconds = 5);
 }

@@ -18,7 +18,7 @@ public interface IDeviceService : IDisposable
     Task DisconnectAsync();
     Task<string?> SendCommandAsync(string command, int timeoutMs = 2000);
     Task<DeviceStatus?> GetStatusAsync();
-    Task<List<Profile>> GetProfilesAsync();
+    Task<List<Profile>?> GetProfilesAsync();
     Task<Profile?> GetProfileAsync(int index);
     Task<bool> SaveProfileAsync(int index, Profile profile);
     Task<bool> SetActiveProfileAsync(int index);

@@ -23,10 +23,10 @@ public class SerialDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
         return SerialPort.GetPortNames();
     }
 
-    public Task<List<BleDeviceInfo>> ScanBleDevicesAsync(int timeoutSeconds = 5)
+    public Task<List<BleDeviceInfo>?> ScanBleDevicesAsync(int timeoutSeconds = 5)
     {
         // BLE not supported via serial service
-        return Task.FromResult(new List<BleDeviceInfo>());
+        return Task.FromResult<List<BleDeviceInfo>?>(new List<BleDeviceInfo>());
     }
 
     public async Task<bool> ConnectAsync(string portOrAddress)
@@ -246,7 +246,7 @@ public class SerialDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
     /// Fetches each profile with its own GET_PROFILE command. Profiles that fail to load are left
     /// out, and an exception returns whatever was collected so far.
     /// </summary>
-    public async Task<List<Profile>> GetProfilesAsync()
+    public async Task<List<Profile>?> GetProfilesAsync()
     {
         var profiles = new List<Profile>();
         var response = await SendCommandAsync("GET_PROFILES");

@@ -121,11 +121,11 @@ public partial class MainViewModel : ObservableObject
     /// <summary>
     /// Adds a profile from the community library to the list, selects it and saves it locally.
     /// </summary>
-    public async Task AddDownloadedProfile(Profile profile)
+    public void AddDownloadedProfile(Profile profile)
     {
         Profiles.Add(profile);
         SelectedProfile = profile;
-        await _profileService.SaveProfileLocallyAsync(profile);
+        _ = _profileService.SaveProfileLocallyAsync(profile);
     }
 
     public async Task ImportProfileAsync(string filePath)
@@ -134,7 +134,7 @@ public partial class MainViewModel : ObservableObject
         if (profile == null)
             StatusMessage = $"Could not read a profile from {filePath}";
         else
-            await AddDownloadedProfile(profile);
+            AddDownloadedProfile(profile);
     }
 
     public async Task ExportProfileAsync(string filePath)
@@ -149,7 +149,7 @@ public partial class MainViewModel : ObservableObject
     private async Task RefreshPortsAsync()
     {
         StatusMessage = "Looking for controllers...";
-        _lastScan = await _bleDiscovery.ScanBleDevicesAsync();
+        _lastScan = await _bleDiscovery.ScanBleDevicesAsync() ?? new();
         Ports.Clear();
         foreach (var port in _serialDiscovery.GetAvailablePorts().Concat(_lastScan.Select(d => d.Address)).Append(EmulatorPort))
             Ports.Add(port);
@@ -184,7 +184,6 @@ public partial class MainViewModel : ObservableObject
         if (Device == null) return;
         await Device.DisconnectAsync();
         ReleaseDevice();
-        DeviceProfiles.Clear();
     }
 
     /// <summary>
@@ -199,6 +198,7 @@ public partial class MainViewModel : ObservableObject
         Device.Dispose();
         Device = null;
         _deviceStatus = null;
+        DeviceProfiles.Clear();
     }
 
     private void Device_ConnectionChanged(object? sender, ConnectionStatus status) => StatusMessage = status.StatusMessage;
