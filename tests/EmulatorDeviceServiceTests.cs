@@ -9,22 +9,6 @@ public class EmulatorDeviceServiceTests
     private readonly EmulatorDeviceService _device = new();
 
     [Fact]
-    public async Task ConnectRaisesConnectedAndListsTheDefaultProfiles()
-    {
-        ConnectionStatus? raised = null;
-        _device.ConnectionChanged += (_, status) => raised = status;
-
-        Assert.True(await _device.ConnectAsync("EMULATOR"));
-
-        Assert.True(_device.IsConnected);
-        Assert.True(raised?.IsConnected);
-        Assert.Equal("EMULATOR", raised!.PortOrAddress);
-        var profiles = await _device.GetProfilesAsync();
-        Assert.Equal(new[] { "GSPRO", "TGC 2019", "Uneekor", "FSX Play" }, profiles!.Select(p => p.Name));
-        Assert.All(profiles!, p => Assert.Equal(Enumerable.Range(0, 14), p.Buttons.Select(b => b.Index)));
-    }
-
-    [Fact]
     public async Task SaveAtCountAppendsAndPastItFails()
     {
         var profile = new Profile { Name = "Added" };

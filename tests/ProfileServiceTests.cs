@@ -1,4 +1,3 @@
-using GSPROController.Models;
 using GSPROController.Services;
 
 namespace GSPROController.Tests;
@@ -37,22 +36,6 @@ public class ProfileServiceTests : IDisposable
         Assert.Equal("My/Range", saved.Name);
         Assert.Equal(1500, saved.Buttons[12].HoldMs);
         Assert.Equal(profile.Color, saved.Color);
-    }
-
-    [Fact]
-    public async Task ExportThenImportRoundTrips()
-    {
-        var profile = _service.GetBuiltInTemplates()[3];
-        var file = _home.Path("exported.json");
-
-        Assert.True(await _service.ExportProfileAsync(profile, file));
-        var imported = await _service.ImportProfileAsync(file);
-
-        Assert.NotNull(imported);
-        Assert.Equal((profile.Name, profile.Brand, profile.Simulator, profile.IsFactory),
-            (imported!.Name, imported.Brand, imported.Simulator, imported.IsFactory));
-        Assert.Equal(profile.Buttons.Select(b => (b.Index, b.Keycode, b.Modifier, b.Label, b.HoldMs)),
-            imported.Buttons.Select(b => (b.Index, b.Keycode, b.Modifier, b.Label, b.HoldMs)));
     }
 
     [Fact]

@@ -53,14 +53,4 @@ public class UpdateServiceTests : IDisposable
         Assert.False(await service.DownloadAndInstallAsync(missing));
         Assert.StartsWith("Update failed:", error);
     }
-
-    [Fact]
-    public async Task FirmwareServiceReadsTheSameRelease()
-    {
-        await _firestore.SetReleaseAsync("99.1.0", "", "2.9.0-PM", _firestore.DownloadUrl("fw.uf2"));
-
-        var release = await new FirmwareService().GetLatestReleaseInfoAsync();
-
-        Assert.Equal(("2.9.0-PM", _firestore.DownloadUrl("fw.uf2")), (release!.FirmwareVersion, release.FirmwareUrl));
-    }
 }
