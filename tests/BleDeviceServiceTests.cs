@@ -67,5 +67,9 @@ public class BleDeviceServiceTests : IDisposable
         Assert.Equal(profile.Buttons.Select(b => (b.Index, b.Keycode, b.Modifier, b.Label, b.HoldMs)),
             stored.Buttons.Select(b => (b.Index, b.Keycode, b.Modifier, b.Label, b.HoldMs)));
         Assert.Equal(new[] { "Default", "Back Nine" }, (await _service.GetProfilesAsync())!.Select(p => p.Name));
+
+        // Both replies come in one notification; the second must not become the next command's reply.
+        Assert.Equal("OK:PONG", await _service.SendCommandAsync("PING\nPING"));
+        Assert.Equal("PAIRED-1", await _service.GetDeviceIdAsync());
     }
 }

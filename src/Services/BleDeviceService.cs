@@ -118,9 +118,10 @@ public class BleDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
 
             lock (advLock)
             {
-                // Only add advertisement results not already in the paired list
+                // Only add advertisement results not already in the paired list. ToList checks them
+                // all before any is added, so two advertisers with the same name both stay.
                 devices.AddRange(advDevices.Where(d => !devices.Any(existing =>
-                    existing.Name.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase))));
+                    existing.Name.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase))).ToList());
             }
         }
         catch (Exception) { }
@@ -135,10 +136,11 @@ public class BleDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
             if (_device != null)
                 await DisconnectAsync();
 
-            _device = await BluetoothLEDevice.FromIdAsync(portOrAddress);
+            try { _device = await BluetoothLEDevice.FromIdAsync(portOrAddress); } catch (ArgumentException) { }
 
             // Paired entries pass a device Id and advertised entries pass the "X12" hex address,
-            // so the hex parse is only the fallback. Colons are stripped, so "0A:1B:2C:3D:4E:5F"
+            // which the Id lookup refuses with an ArgumentException, so the hex parse is only the
+            // fallback. Colons are stripped, so "0A:1B:2C:3D:4E:5F"
             // parses the same as "0A1B2C3D4E5F".
             if (_device == null && ulong.TryParse(portOrAddress.Replace(":", ""),
                 NumberStyles.HexNumber, null, out ulong address))
@@ -233,6 +235,7 @@ public class BleDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
         }
         catch (Exception ex)
         {
+            ReleaseBleResources();
             ConnectionStatus = new ConnectionStatus
             {
                 IsConnected = false,
@@ -302,13 +305,14 @@ public class BleDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
             {
                 _responseBuffer.Append(text);
 
-                // Frames on the first '\n' and keeps the rest for the next reply. Only one line is
-                // taken per notification, so a second complete line in the same notification stays
-                // buffered until the next one arrives. For example, "OK:PO" followed by "NG\nDATA"
-                // yields "OK:PONG" and leaves "DATA" buffered.
+                // Frames on each '\n' and keeps a trailing partial line for the next notification.
+                // Every complete line is taken before the waiter gets the first one, so a second
+                // line in the same notification is not left for the next command. For example,
+                // "OK:PO" followed by "NG\nDATA" yields "OK:PONG" and leaves "DATA" buffered.
+                string? firstResponse = null;
                 var buffer = _responseBuffer.ToString();
                 var newlineIndex = buffer.IndexOf('\n');
-                if (newlineIndex >= 0)
+                while (newlineIndex >= 0)
                 {
                     var response = buffer[..newlineIndex].TrimEnd('\r', '\n');
                     _responseBuffer.Clear();
@@ -320,8 +324,13 @@ public class BleDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
                     // Both the event and the waiter run while _lock is held, so ResponseReceived
                     // handlers run inside the lock.
                     ResponseReceived?.Invoke(this, response);
-                    _responseWaiter?.TrySetResult(response);
+                    firstResponse ??= response;
+
+                    buffer = _responseBuffer.ToString();
+                    newlineIndex = buffer.IndexOf('\n');
                 }
+                if (firstResponse != null)
+                    _responseWaiter?.TrySetResult(firstResponse);
             }
         }
         catch (Exception) { }

@@ -142,8 +142,11 @@ namespace Windows.Devices.Bluetooth
         public static string GetDeviceSelectorFromPairingState(bool pairingState) =>
             "System.Devices.Aep.IsPaired:=System.StructuredQueryType.Boolean#" + (pairingState ? "True" : "False");
 
+        /// <summary>As on Windows, a string that is not a device Id, such as a bare address, throws.</summary>
         public static Task<BluetoothLEDevice?> FromIdAsync(string deviceId) =>
-            Find(c => IdOf(c) == deviceId);
+            deviceId.StartsWith("BluetoothLE#", StringComparison.Ordinal)
+                ? Find(c => IdOf(c) == deviceId)
+                : throw new ArgumentException("The parameter is incorrect. The provided device ID is not a valid BluetoothLEDevice object.");
 
         public static Task<BluetoothLEDevice?> FromBluetoothAddressAsync(ulong bluetoothAddress) =>
             Find(c => c.BluetoothAddress == bluetoothAddress);
@@ -316,13 +319,15 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             return Task.FromResult(GattCommunicationStatus.Success);
         }
 
-        /// <summary>Writes to the command characteristic reach the controller.</summary>
+        /// <summary>
+        /// Writes to the command characteristic reach the controller. The replies to one write go
+        /// out as one stream of notifications, so two short lines can share a notification.
+        /// </summary>
         public Task<GattCommunicationStatus> WriteValueAsync(IBuffer value)
         {
             if (_controller == null || _replies == null)
                 return Task.FromResult(GattCommunicationStatus.ProtocolError);
-            foreach (var reply in _controller.Receive(((ByteBuffer)value).Bytes))
-                _replies.Notify(Encoding.UTF8.GetBytes(reply));
+            _replies.Notify(Encoding.UTF8.GetBytes(string.Concat(_controller.Receive(((ByteBuffer)value).Bytes))));
             return Task.FromResult(GattCommunicationStatus.Success);
         }
 
