@@ -75,6 +75,8 @@ public class SerialDeviceServiceTests : IDisposable
         status = await _service.GetStatusAsync();
         Assert.Equal((0, 1), (status!.ActiveProfileIndex, status.ProfileCount));
 
+        // Both replies come in one read; the second must not become the next command's reply.
+        Assert.Equal("OK:PONG", await _service.SendCommandAsync("PING\nPING"));
         Assert.Equal("GSPC-7", await _service.GetDeviceIdAsync());
         await _service.SaveProfileAsync(1, profile);
         Assert.True(await _service.FactoryResetAsync());

@@ -145,6 +145,7 @@ public class SerialDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
                 // Check for complete line
                 var text = _responseBuffer.ToString();
                 var lineEnd = text.IndexOf('\n');
+                string? firstLine = null;
                 
                 while (lineEnd >= 0)
                 {
@@ -159,13 +160,16 @@ public class SerialDeviceService : IDeviceService, IDisposable, IDeviceDiscovery
                     if (!string.IsNullOrEmpty(line))
                     {
                         ResponseReceived?.Invoke(this, line);
-                        // Every line goes to ResponseReceived. Only the first one after a command
-                        // completes its waiter, because later TrySetResult calls do nothing.
-                        _responseWaiter?.TrySetResult(line);
+                        firstLine ??= line;
                     }
                     
                     lineEnd = text.IndexOf('\n');
                 }
+                // Every line goes to ResponseReceived. Only the first one after a command completes
+                // its waiter, because later TrySetResult calls do nothing; it is completed after
+                // the loop, so later lines of this read are not handed to the next command.
+                if (firstLine != null)
+                    _responseWaiter?.TrySetResult(firstLine);
             }
         }
         catch (Exception ex)

@@ -93,8 +93,9 @@ public class SerialPort : IDisposable
         var replies = controller.Receive(Encoding.UTF8.GetBytes(text + NewLine));
         if (replies.Count == 0) return;
 
-        // Replies go out after any earlier ones, a few bytes per DataReceived event.
-        var pieces = replies.SelectMany(r => r.Chunk(PieceSize).Select(c => new string(c))).ToList();
+        // Replies go out after any earlier ones, a few bytes per DataReceived event, so two short
+        // lines can arrive in one event.
+        var pieces = string.Concat(replies).Chunk(PieceSize).Select(c => new string(c)).ToList();
         lock (_input)
             _delivery = _delivery.ContinueWith(_ =>
             {
