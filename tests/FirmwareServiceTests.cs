@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using GSPROController.Services;
@@ -42,6 +44,10 @@ public class FirmwareServiceTests : IDisposable
     public async Task MissingFirmwareIsDownloadedOnceIntoTheCache()
     {
         var firmware = RandomNumberGenerator.GetBytes(20_000);
+        await _firestore.SetReleaseAsync("1.0.0", "", "2.9.0", BreaksOffAfter(firmware[..5_000], firmware.Length));
+        var (_, _, broken) = await _service.EnsureFirmwareAvailableAsync(BoardType.ItsyBitsy);
+        Assert.StartsWith("Failed to download firmware: ", broken);
+
         File.WriteAllBytes(Path.Combine(_firestore.Downloads, "itsy.uf2"), firmware);
         await _firestore.SetReleaseAsync("1.0.0", "", "2.9.0", _firestore.DownloadUrl("itsy.uf2"));
 
@@ -53,6 +59,22 @@ public class FirmwareServiceTests : IDisposable
 
         File.Delete(Path.Combine(_firestore.Downloads, "itsy.uf2"));
         Assert.Equal((true, path, (string?)null), await new FirmwareService().EnsureFirmwareAvailableAsync(BoardType.ItsyBitsy));
+    }
+
+    /// <summary>A download host that promises length bytes, sends the first ones and hangs up.</summary>
+    private static string BreaksOffAfter(byte[] sent, int length)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {length}\r\n\r\n").Concat(sent).ToArray());
+            listener.Stop();
+        });
+        return $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/itsy.uf2";
     }
 
     [Fact]

@@ -298,7 +298,7 @@ namespace GSPROController.Services
                 await Task.Delay(500);
                 progress?.Report(100);
 
-                return (true, $"Firmware v{GetFirmwareVersion()} flashed to {boardName}! Device will reboot automatically.");
+                return (true, $"Firmware v{DetectVersionFromBytes(firmwareBytes) ?? GetFirmwareVersion()} flashed to {boardName}! Device will reboot automatically.");
             }
             catch (IOException ex) when (ex.Message.Contains("being used"))
             {
@@ -586,7 +586,7 @@ namespace GSPROController.Services
                     var totalBytes = response.Content.Headers.ContentLength ?? 0;
                     
                     using (var contentStream = await response.Content.ReadAsStreamAsync())
-                    using (var fileStream = new FileStream(cachePath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
+                    using (var fileStream = new FileStream(cachePath + ".part", FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
                     {
                         var buffer = new byte[8192];
                         long bytesRead = 0;
@@ -605,6 +605,9 @@ namespace GSPROController.Services
                         }
                     }
                 }
+                // The download goes to a .part file first, so a download that breaks off leaves no
+                // cache file for later calls to take as firmware.
+                File.Move(cachePath + ".part", cachePath, overwrite: true);
                 
                 progress?.Report(100);
                 _cachedFirmwarePaths[boardType] = cachePath;
