@@ -117,7 +117,7 @@ public class EmulatorDeviceService : IDeviceService, IDeviceDiscovery
         ConnectionStatus = new ConnectionStatus
         {
             IsConnected = true,
-            Type = portOrAddress.Contains("EM") ? ConnectionType.Bluetooth : ConnectionType.Serial,
+            Type = portOrAddress.Contains("EM:") ? ConnectionType.Bluetooth : ConnectionType.Serial,
             PortOrAddress = portOrAddress,
             ConnectedSince = DateTime.Now,
             StatusMessage = $"Connected to Emulator ({portOrAddress})"
@@ -256,8 +256,11 @@ public class EmulatorDeviceService : IDeviceService, IDeviceDiscovery
         {
             string name = _profiles[index].Name;
             _profiles.RemoveAt(index);
-            // Clamps the active index after a removal at or before the end. For example, with 4
-            // profiles and index 3 active, deleting one leaves index 2.
+            // A removal before the active profile moves its index down with it; otherwise the
+            // index is clamped. For example, with 4 profiles and index 3 active, deleting one
+            // leaves index 2.
+            if (index < _activeProfileIndex)
+                _activeProfileIndex--;
             if (_activeProfileIndex >= _profiles.Count)
                 _activeProfileIndex = _profiles.Count - 1;
             

@@ -116,6 +116,7 @@ namespace GSPROController.Services
                     return (true, "Focus Helper is not running.");
                 }
 
+                string? failure = null;
                 foreach (var process in processes)
                 {
                     try
@@ -131,15 +132,14 @@ namespace GSPROController.Services
                             }
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
-                        // Best effort
+                        // The other helpers are still stopped; the failure is reported after.
+                        failure = ex.Message;
                     }
                 }
 
-                // Per-process failures are ignored above, so this is reported even when a kill
-                // failed.
-                return (true, "Focus Helper stopped.");
+                return failure == null ? (true, "Focus Helper stopped.") : (false, failure);
             }
             catch (Exception ex)
             {
